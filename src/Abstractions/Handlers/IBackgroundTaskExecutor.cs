@@ -1,0 +1,11 @@
+using Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Models;
+
+namespace Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Handlers;
+
+/// <summary>
+/// Runs one background task and returns its combined processing result.
+/// </summary>
+public interface IBackgroundTaskExecutor<TTask> where TTask : BackgroundTask
+{
+    Task<BackgroundTaskProcessingResult> ExecuteAsync(TTask task);
+}

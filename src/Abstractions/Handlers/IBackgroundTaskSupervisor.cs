@@ -1,0 +1,11 @@
+using Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Models;
+
+namespace Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Handlers;
+
+/// <summary>
+/// Processes a task as it arrives wrapped in its container, returning the processing result.
+/// </summary>
+internal interface IBackgroundTaskSupervisor<TTask> where TTask : BackgroundTask
+{
+    Task<BackgroundTaskProcessingResult> ProcessAsync(BackgroundTaskContainer<TTask> container);
+}

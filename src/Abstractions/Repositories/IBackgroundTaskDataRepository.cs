@@ -1,0 +1,22 @@
+using Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Models;
+
+namespace Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Repositories;
+
+[Obsolete("This interface is obsolete and will remove later in task: PHRM-11052.")]
+internal interface IBackgroundTaskDataRepository<TTask, TData>
+    where TTask : BackgroundTask
+    where TData : BackgroundTaskData
+{
+    /// <summary>
+    /// Default overload reads the payload as the base TData type.
+    /// </summary>
+    Task<TData> GetAsync(TTask task) => GetAsync<TData>(task);
+
+    /// <summary>
+    /// TExtendedData lets the stored document be read as a derived payload type.
+    /// </summary>
+    Task<TExtendedData> GetAsync<TExtendedData>(TTask task)
+        where TExtendedData : TData;
+
+    Task PushAsync(TTask task, TData data);
+}
