@@ -3,7 +3,7 @@ namespace Tallenix.Libraries.CSharp.BackgroundTasks.Implementations.Executors;
 using Abstractions.Executors;
 using Abstractions.Handlers;
 using Abstractions.Models;
-using Tallenix.Libraries.CSharp.Logging.Abstractions;
+using Tallenix.Libraries.CSharp.Logging.Tools;
 using Tallenix.Libraries.CSharp.Logging.Tools.Delegates;
 using Cyvatra.Libraries.CSharp.Abstractions.Reports;
 using Cyvatra.Libraries.CSharp.Extensions;

@@ -3,6 +3,7 @@ using Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Handlers;
 using Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Models;
 using Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Repositories;
 using Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Tools;
+using Tallenix.Libraries.CSharp.Logging.Tools;
 using Cyvatra.Libraries.CSharp.Abstractions.Reports;
 using Cyvatra.Libraries.CSharp.Extensions;
 using Microsoft.Extensions.Logging;

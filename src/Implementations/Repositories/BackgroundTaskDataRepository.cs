@@ -26,7 +26,7 @@ internal sealed class BackgroundTaskDataRepository<TTask> : IBackgroundTaskDataR
     IBackgroundTaskDataAccessor<TData> IBackgroundTaskDataRepository<TTask>.BuildAccessor<TData>(TTask task)
         => new BackgroundTaskDataAccessor<TTask, TData>(task, this.self);
 
-    TData? IBackgroundTaskDataRepository<TTask>.Get<TData>(TTask task)
+    TData? IBackgroundTaskDataRepository<TTask>.Get<TData>(TTask task) where TData : class
     {
         if (task is null)
             return default;

@@ -25,6 +25,6 @@ internal readonly record struct BackgroundTaskDataAccessor<TTask, TData>
     /// Reads the repository at call time, so it returns whatever was last pushed for this task's
     /// Uuid.
     /// </summary>
-    TModel? IBackgroundTaskDataAccessor<TData>.Get<TModel>()
+    TModel? IBackgroundTaskDataAccessor<TData>.Get<TModel>() where TModel : class
         => this._repository.Get<TModel>(this._task);
 }

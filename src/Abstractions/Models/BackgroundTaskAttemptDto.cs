@@ -1,13 +1,12 @@
 using System;
 using MongoDB.Bson.Serialization.Attributes;
 using MongoDB.Bson;
-using Cyvatra.Libraries.CSCharp.Db.Mongo.DataTypes;
 using static Cyvatra.Libraries.CSharp.Extensions.LinqExtensions;
 using System.ComponentModel.DataAnnotations;
 
 namespace Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Models;
 
-internal record struct BackgroundTaskProcessingAttemptDto
+internal record struct BackgroundTaskAttemptDto
 {
     internal DateTimeOffset StartDate { get; private set; }
     internal DateTimeOffset CompletionDate { get; private set; }
@@ -18,7 +17,7 @@ internal record struct BackgroundTaskProcessingAttemptDto
     /// <summary>
     /// CompletionDate keeps its default and IsSuccessful stays false until Complete is called.
     /// </summary>
-    internal static BackgroundTaskProcessingAttemptDto Start(int remainingAttempts) => new()
+    internal static BackgroundTaskAttemptDto Start(int remainingAttempts) => new()
     {
         StartDate = DateTimeOffset.UtcNow,
         RemainingAttempts = remainingAttempts,
@@ -28,7 +27,7 @@ internal record struct BackgroundTaskProcessingAttemptDto
     /// Changes this value and returns a copy of it. On a copy or a readonly field the original is
     /// left unchanged, so keep the returned value.
     /// </summary>
-    internal BackgroundTaskProcessingAttemptDto Complete(bool isSuccessful)
+    internal BackgroundTaskAttemptDto Complete(bool isSuccessful)
     {
         CompletionDate = DateTimeOffset.UtcNow;
         IsSuccessful = isSuccessful;

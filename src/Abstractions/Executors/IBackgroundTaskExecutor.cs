@@ -1,11 +1,11 @@
 using Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Models;
 
-namespace Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Handlers;
+namespace Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Executors;
 
 /// <summary>
 /// Runs one background task and returns its combined processing result.
 /// </summary>
 public interface IBackgroundTaskExecutor<TTask> where TTask : BackgroundTask
 {
-    Task<BackgroundTaskProcessingResult> ExecuteAsync(TTask task);
+    Task<BackgroundTaskResultContainer> ExecuteAsync(TTask task);
 }

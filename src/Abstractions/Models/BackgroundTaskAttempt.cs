@@ -2,15 +2,14 @@ using System;
 using System.Threading.Tasks;
 using MongoDB.Bson.Serialization.Attributes;
 using MongoDB.Bson;
-using Cyvatra.Libraries.CSCharp.Db.Mongo.DataTypes;
 using static Cyvatra.Libraries.CSharp.Extensions.LinqExtensions;
 using System.ComponentModel.DataAnnotations;
 
 namespace Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Models;
 
-internal sealed class BackgroundTaskProcessingAttempt<TTask> : BaseMongoDataType where TTask : BackgroundTask
+internal sealed class BackgroundTaskAttempt<TTask> : BaseMongoDataType where TTask : BackgroundTask
 {
-    public BackgroundTaskProcessingAttempt() : base() { }
+    public BackgroundTaskAttempt() : base() { }
 
     public TTask Task { get; init; }
 

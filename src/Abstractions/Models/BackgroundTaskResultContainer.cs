@@ -1,14 +1,23 @@
 namespace Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Models;
 
-public readonly struct BackgroundTaskProcessingResult
+public readonly struct BackgroundTaskResultContainer
 {
     private readonly ProcessingResult _result;
 
-    private BackgroundTaskProcessingResult(ProcessingResult result) => _result = result;
+    private BackgroundTaskResultContainer(ProcessingResult result, TimeSpan? delay = null)
+    {
+        _result = result;
+        Delay = delay;
+    }
 
-    public static BackgroundTaskProcessingResult Fail => new(ProcessingResult.Fail);
-    public static BackgroundTaskProcessingResult NeedRetry => new(ProcessingResult.NeedRetry);
-    public static BackgroundTaskProcessingResult Success => new(ProcessingResult.Success);
+    public static BackgroundTaskResultContainer Fail => new(ProcessingResult.Fail);
+    public static BackgroundTaskResultContainer NeedRetry(TimeSpan? delay = null) => new(ProcessingResult.NeedRetry, delay);
+    public static BackgroundTaskResultContainer Success => new(ProcessingResult.Success);
+
+    /// <summary>
+    /// The delay a retry asks for; null means the process's default delay.
+    /// </summary>
+    public TimeSpan? Delay { get; }
 
     public bool IsFail => Is(ProcessingResult.Fail);
     public bool IsNeedRetry => Is(ProcessingResult.NeedRetry);
@@ -16,17 +25,17 @@ public readonly struct BackgroundTaskProcessingResult
 
     /// <summary>
     /// Flags are ORed, so the order of operands does not matter, and Fail + Success reports both
-    /// IsFail and IsSuccess as true.
+    /// IsFail and IsSuccess as true. The left operand's delay is kept, else the right one's.
     /// </summary>
-    public static BackgroundTaskProcessingResult operator +(
-        BackgroundTaskProcessingResult left,
-        BackgroundTaskProcessingResult right)
-        => new(left._result | right._result);
+    public static BackgroundTaskResultContainer operator +(
+        BackgroundTaskResultContainer left,
+        BackgroundTaskResultContainer right)
+        => new(left._result | right._result, left.Delay ?? right.Delay);
 
     /// <summary>
     /// Lets a plain bool be returned as a result. It never produces NeedRetry.
     /// </summary>
-    public static implicit operator BackgroundTaskProcessingResult(bool result)
+    public static implicit operator BackgroundTaskResultContainer(bool result)
     {
         if (result)
         {
