@@ -22,9 +22,10 @@ public sealed class InMemoryMongoCrudFactory : IMongoCrudFactory
     }
 
     /// <summary>
-    /// The documents of the collection of TDocument, as stored.
+    /// Each collection's documents, as stored, by collection name.
     /// </summary>
-    public IReadOnlyList<BsonDocument> Documents<TDocument>() => RepositoryOf<TDocument>().Documents;
+    public IReadOnlyDictionary<string, IReadOnlyList<BsonDocument>> Collections
+        => _repositories.Values.Cast<IStoredCollection>().ToDictionary(e => e.Name, e => e.Documents);
 
     IMongoCrudRepository<TDocument> IMongoCrudFactory.Get<TDocument>() => RepositoryOf<TDocument>();
 
@@ -34,12 +35,21 @@ public sealed class InMemoryMongoCrudFactory : IMongoCrudFactory
     private Repository<TDocument> RepositoryOf<TDocument>()
         => (Repository<TDocument>)_repositories.GetOrAdd(typeof(TDocument), _ => new Repository<TDocument>(_database));
 
-    private sealed class Repository<TDocument> : IMongoCrudRepository<TDocument>
+    private interface IStoredCollection
+    {
+        string Name { get; }
+
+        IReadOnlyList<BsonDocument> Documents { get; }
+    }
+
+    private sealed class Repository<TDocument> : IMongoCrudRepository<TDocument>, IStoredCollection
     {
         private readonly List<BsonDocument> _documents = new();
         private readonly Lazy<IMongoDatabase> _database;
 
         public Repository(Lazy<IMongoDatabase> database) => _database = database;
+
+        public string Name => typeof(TDocument).GetTag();
 
         public IReadOnlyList<BsonDocument> Documents
         {
@@ -47,7 +57,7 @@ public sealed class InMemoryMongoCrudFactory : IMongoCrudFactory
         }
 
         IMongoCollection<TDocument> IMongoCrudRepository<TDocument>.RawCollection
-            => _database.Value.GetCollection<TDocument>(typeof(TDocument).GetTag());
+            => _database.Value.GetCollection<TDocument>(Name);
 
         Task<TDocument> IMongoCrudRepository<TDocument>.AddAsync(TDocument document)
         {
