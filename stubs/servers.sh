@@ -12,7 +12,7 @@ if [ ${#missing[@]} -gt 0 ]; then
   apt-get install -y -q "${missing[@]}"
 fi
 
-redis-cli ping >/dev/null 2>&1 || redis-server --daemonize yes >/dev/null
+redis-cli ping >/dev/null 2>&1 || redis-server --daemonize yes --save '' --dir /tmp >/dev/null
 rabbitmqctl -q status >/dev/null 2>&1 || /etc/init.d/rabbitmq-server start
 
 for _ in $(seq 90); do
