@@ -1,5 +1,5 @@
-// Starts the library in a Generic Host: three processes, a few tasks each, then what the Mongo
-// stand-in holds.
+// Starts the library in a Generic Host (whose default builder logs to the console): three
+// processes, a few tasks each, then what the Mongo stand-in holds.
 using Cyvatra.Libraries.CSharp.Abstractions.Reports;
 using Cyvatra.Libraries.CSharp.Db.Mongo.Repositories.Abstractions;
 using Cyvatra.Libraries.CSharp.Db.Redis.Abstractions.DistributedLocks;
@@ -20,6 +20,7 @@ var indexes = new InMemoryMongoIndexBuilder();
 builder.Services.AddSingleton<IRabbitContext>(_ => new RabbitContext(connections.GetConnectionString("RabbitMQ")));
 builder.Services.AddSingleton<IDistributedLocker>(_ => new RedisDistributedLocker(connections.GetConnectionString("Redis")));
 builder.Services.AddSingleton<IMongoCrudFactory>(mongo);
+builder.Services.AddSingleton<IMongoIndexBuiler>(indexes);
 builder.Services.AddSingleton<IBugReporter, LoggingBugReporter>();
 
 builder.Services.AddBackgroundProcess<Greeting>(s => Configure(s, "example.greetings"))
@@ -30,10 +31,11 @@ builder.Services.AddBackgroundProcess<Report, ReportData>(s => Configure(s, "exa
     .AddDefaultExecutorWithAccessor().AddHandler<ReportTitleHandler>().AddHandler<ReportPagesHandler>();
 
 using var host = builder.Build();
-await mongo.InitializeBackgroundTaskAttemptsCollectionAsync<Greeting>(indexes, TimeSpan.FromDays(7));
+var services = host.Services;
+await services.GetRequiredService<IMongoCrudFactory>().InitializeBackgroundTaskAttemptsCollectionAsync<Greeting>(
+    services.GetRequiredService<IMongoIndexBuiler>(), TimeSpan.FromDays(7));
 await host.StartAsync();
 
-var services = host.Services;
 await services.GetRequiredService<IBackgroundTaskPlanner<Greeting>>().Publish(new Greeting("Ada"), null);
 await services.GetRequiredService<IBackgroundTaskPlanner<Greeting>>().Publish(new Greeting("retry"), null);
 await services.GetRequiredService<IBackgroundTaskPlanner<Invoice, InvoiceData>>().Publish(new Invoice(1), new InvoiceData(10m), null);
