@@ -66,17 +66,18 @@ public sealed class RabbitContext : IRabbitContext, IDisposable
             properties.Persistent = true;
             properties.ContentType = "application/json";
             if (ttl > TimeSpan.Zero)
-                properties.Expiration = Milliseconds(ttl.Value);
+                properties.Expiration = ((long)ttl.Value.TotalMilliseconds).ToString();
 
             if (delay > TimeSpan.Zero)
             {
-                var delayQueue = $"{exchangeName}.delay.{Milliseconds(delay.Value)}";
+                var milliseconds = (long)delay.Value.TotalMilliseconds;
+                var delayQueue = $"{exchangeName}.delay.{milliseconds}";
                 _model.QueueDeclare(delayQueue, durable: true, exclusive: false, autoDelete: false,
                     arguments: new Dictionary<string, object>
                     {
-                        ["x-message-ttl"] = (long)delay.Value.TotalMilliseconds,
+                        ["x-message-ttl"] = milliseconds,
                         ["x-dead-letter-exchange"] = exchangeName,
-                        ["x-expires"] = (long)delay.Value.TotalMilliseconds + 60_000,
+                        ["x-expires"] = milliseconds + 60_000,
                     });
                 _model.BasicPublish(string.Empty, delayQueue, properties, body);
                 return;
@@ -113,8 +114,6 @@ public sealed class RabbitContext : IRabbitContext, IDisposable
             model.BasicConsume(queueName, autoAck: false, consumer);
         }
     }
-
-    private static string Milliseconds(TimeSpan value) => ((long)value.TotalMilliseconds).ToString();
 
     /// <summary>
     /// One exchange and its queue, seen as a channel, a queue or an exchange.
