@@ -141,7 +141,7 @@ internal sealed class BackgroundTaskBackgroundService<TTask>
         BackgroundTaskAttemptDto attempt)
     {
         _d("Get notification for processing background task: {BackgroundTaskName} #{BackgroundTaskUuid}.",
-            _settings.TaskName, container.Task.Uuid);
+            _settings.TaskName, container.Task?.Uuid);
 
         try
         {
@@ -152,10 +152,10 @@ internal sealed class BackgroundTaskBackgroundService<TTask>
         }
         catch (Exception e)
         {
-            await _reporter.ProcessExceptionAsync(_tag, e, $"Problem with process background task: {_settings.TaskName} #{container.Task.Uuid}.");
+            await _reporter.ProcessExceptionAsync(_tag, e, $"Problem with process background task: {_settings.TaskName} #{container.Task?.Uuid}.");
             _logger.LogError(e,
                 "Problem with process background task: {BackgroundTaskName} #{BackgroundTaskUuid}.",
-                _settings.TaskName, container.Task.Uuid);
+                _settings.TaskName, container.Task?.Uuid);
         }
 
         // Reached only after an exception; a normal result returns from inside the try block.
@@ -256,12 +256,11 @@ internal sealed class BackgroundTaskBackgroundService<TTask>
         if (isWillRetry)
         {
             _w("Fail processing background task. Task {BackgroundTaskName} #{BackgroundTaskId} will be requeued with delay {RetryDelay}.",
-                _settings.TaskName, container.Task.Uuid, delay ?? TimeSpan.Zero);
+                _settings.TaskName, container.Task?.Uuid, delay ?? TimeSpan.Zero);
             
             return;
         }
 
-        // Task is null-conditional here only; the other log calls dereference it directly.
         _e("Fail processing background task. Task {BackgroundTaskName} #{BackgroundTaskId} will be dequeued.",
             _settings.TaskName, container.Task?.Uuid);
     }

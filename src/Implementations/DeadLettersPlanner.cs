@@ -32,7 +32,7 @@ internal sealed class DeadLettersPlanner<TTask> : IDeadLettersPlanner<TTask>
         _logger.LogDebug(
             "Publish in dead letter exchange background task {BackgroundTaskName} #{BackgroundTaskUuid}.",
             this._settings.TaskName,
-            container.Task.Uuid);
+            container.Task?.Uuid);
 
         // With no dead-letter exchange configured this is a no-op apart from the debug log.
         this._exchange?.Publish(container, ttl: _settings.DeadLetterMessageExpiration);

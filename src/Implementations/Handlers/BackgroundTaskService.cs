@@ -123,7 +123,7 @@ internal sealed class BackgroundTaskService<TTask> : BackgroundService where TTa
         IServiceScope scope, BackgroundTaskProcessingAttemptDto attempt)
     {
         _logger.LogDebug("Get notification for processing background task: {BackgroundTaskName} #{BackgroundTaskUuid}.",
-            _settings.TaskName, container.Task.Uuid);
+            _settings.TaskName, container.Task?.Uuid);
 
         try
         {
@@ -135,10 +135,10 @@ internal sealed class BackgroundTaskService<TTask> : BackgroundService where TTa
         catch (Exception exception)
         {
             await _reporter.ProcessExceptionAsync(_tag, exception,
-                $"Problem with process background task: {_settings.TaskName} #{container.Task.Uuid}.");
+                $"Problem with process background task: {_settings.TaskName} #{container.Task?.Uuid}.");
 
             _logger.LogError(exception, "Problem with process background task: {BackgroundTaskName} #{BackgroundTaskUuid}.",
-                _settings.TaskName, container.Task.Uuid);
+                _settings.TaskName, container.Task?.Uuid);
         }
 
         // Reached only when the supervisor or CompleteAsync threw; the outcome then follows
@@ -229,7 +229,7 @@ internal sealed class BackgroundTaskService<TTask> : BackgroundService where TTa
         {
             _logger.LogWarning(
                 "Fail processing background task. Task {BackgroundTaskName} #{BackgroundTaskId} will be requeued.",
-                _settings.TaskName, container.Task.Uuid);
+                _settings.TaskName, container.Task?.Uuid);
         }
         else
         {
