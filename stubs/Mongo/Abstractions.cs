@@ -28,6 +28,9 @@ public interface IMongoCrudRepository<TDocument>
 
     Task<TDocument> FindAsync(ObjectId id);
 
+    /// <summary>
+    /// Applies the update to the stored document in one step, with no other update in between.
+    /// </summary>
     Task UpdateAsync(ObjectId id, Action<TDocument> update);
 }
 

@@ -36,10 +36,16 @@ internal sealed class BackgroundTaskRepository<TTask> : IBackgroundTaskRepositor
         if (task.IsStarted) return false;
         if (task.IsCompleted) return false;
 
-        // Checking and writing StartDate are two separate calls, so two callers reading the task
-        // at the same moment could both get true.
-        await _repository.UpdateAsync(task.Id, update => update.StartDate = DateTimeOffset.UtcNow);
-        return true;
+        // The checks are made again inside the update, on the stored document, so of two callers
+        // reading the task at the same moment only the first to write gets true.
+        var isStarted = false;
+        await _repository.UpdateAsync(task.Id, update =>
+        {
+            if (update.IsStarted || update.IsCompleted) return;
+            update.StartDate = DateTimeOffset.UtcNow;
+            isStarted = true;
+        });
+        return isStarted;
     }
 
     Task IBackgroundTaskRepository<TTask>.CompleteAsync(TTask task)
