@@ -24,11 +24,7 @@ where TData : BackgroundTaskData
 	private readonly IBackgroundTaskDataRepository<TTask> _repository;
 	private readonly ILogger<DefaultBackgroundTaskWithAccessorExecutor<TTask, TData>> _logger;
 	private readonly IBugReporter _reporter;
-	/// <summary>
-	/// The tag is taken from DefaultBackgroundTaskExecutor, not from this class, so reports from
-	/// both executors carry the same tag.
-	/// </summary>
-	private readonly string _tag = typeof(DefaultBackgroundTaskExecutor<TTask, TData>).GetTag();
+	private readonly string _tag = typeof(DefaultBackgroundTaskWithAccessorExecutor<TTask, TData>).GetTag();
 
 	public DefaultBackgroundTaskWithAccessorExecutor(
 		BackgroundProcessSettings<TTask> settings,

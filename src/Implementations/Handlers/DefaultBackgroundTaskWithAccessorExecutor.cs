@@ -23,11 +23,7 @@ internal sealed class DefaultBackgroundTaskWithAccessorExecutor<TTask, TData> : 
     private readonly ILogger<DefaultBackgroundTaskWithAccessorExecutor<TTask, TData>> _logger;
     private readonly IBugReporter _reporter;
 
-    /// <summary>
-    /// The tag comes from DefaultBackgroundTaskExecutor, not from this type, so bug reports carry
-    /// that type's tag.
-    /// </summary>
-    private readonly string _tag = typeof(DefaultBackgroundTaskExecutor<TTask, TData>).GetTag();
+    private readonly string _tag = typeof(DefaultBackgroundTaskWithAccessorExecutor<TTask, TData>).GetTag();
 
     public DefaultBackgroundTaskWithAccessorExecutor(
         BackgroundProcessSettings<TTask> settings,
