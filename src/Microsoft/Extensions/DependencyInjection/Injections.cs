@@ -4,6 +4,7 @@ using Tallenix.Libraries.CSharp.BackgroundTasks.Abstractions.Repositories;
 using Tallenix.Libraries.CSharp.BackgroundTasks.Implementations;
 using Tallenix.Libraries.CSharp.BackgroundTasks.Implementations.Repositories;
 using Tallenix.Libraries.CSharp.BackgroundTasks.Tools;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Microsoft.Extensions.DependencyInjection;
 
@@ -50,8 +51,8 @@ public static class Injections
     }
 
     /// <summary>
-    /// Adds a runner reporting NeedStart as true; AddCommonServices registers one reporting false,
-    /// so the outcome depends on which registration the container resolves for a single service.
+    /// Adds a runner reporting NeedStart as true; AddCommonServices adds its runner reporting false
+    /// only when none is registered, so this one wins before or after the registration.
     /// </summary>
     public static void AddForcedRunner<TTask>(this IServiceCollection services) where TTask : BackgroundTask
     {
@@ -84,8 +85,8 @@ public static class Injections
 
         services.AddTransient<IBackgroundTaskSupervisor<TTask>, BackgroundTaskSupervisor<TTask>>();
         services.AddScoped<IBackgroundTaskDataRepository<TTask>, BackgroundTaskDataRepository<TTask>>();
-        // Default runner with NeedStart false.
-        services.AddSingleton<IBackgroundForcedRunner<TTask>>(_ => new BackgroundForcedRunner<TTask>(needStart: false));
+        // Default runner with NeedStart false, unless AddForcedRunner came first.
+        services.TryAddSingleton<IBackgroundForcedRunner<TTask>>(_ => new BackgroundForcedRunner<TTask>(needStart: false));
         services.AddTransient<IBackgroundTaskAttemptsService<TTask>, BackgroundTaskAttemptsService<TTask>>();
         services.AddTransient<IBackgroundTaskLocker<TTask>, BackgroundTaskLocker<TTask>>();
         // The queue and dead-letter planner are singletons so every scope works against the same
