@@ -48,7 +48,7 @@ internal sealed class BackgroundTaskQueue<TTask> : IBackgroundTaskQueue<TTask> w
     {
         // A per-call delay overrides the configured default; when both are null, the channel
         // receives null.
-        _channel.Publish(container, delay ?? _settings.Delay ?? null);
+        _channel.Publish(container, delay ?? _settings.Delay);
     }
 
     void IBackgroundTaskQueue<TTask>.Consume(

@@ -18,8 +18,7 @@ internal sealed class BackgroundTaskRepository<TTask> : IBackgroundTaskRepositor
 
     async Task<TTask> IBackgroundTaskRepository<TTask>.FindAsync(ObjectId taskId)
     {
-        var task = await _repository.FindAsync(taskId);
-        return task;
+        return await _repository.FindAsync(taskId);
     }
 
     Task<TTask> IBackgroundTaskRepository<TTask>.PushAsync(TTask task)
