@@ -79,7 +79,7 @@ internal sealed class BackgroundTaskSupervisor<TTask> : IBackgroundTaskSuperviso
             var result = await this._executor.ExecuteAsync(container.Task);
 
             _t("Resolving task result.");
-            return ResolveResultAsync(container, result);
+            return ResolveResult(container, result);
         }
         finally
         {
@@ -95,7 +95,7 @@ internal sealed class BackgroundTaskSupervisor<TTask> : IBackgroundTaskSuperviso
         return this._locker.IssueLockAsync(task, _settings.LockLifetime);
     }
 
-    private BackgroundTaskResultContainer ResolveResultAsync(
+    private BackgroundTaskResultContainer ResolveResult(
         BackgroundTaskContainer<TTask> container,
         BackgroundTaskResultContainer result)
     {
@@ -103,13 +103,13 @@ internal sealed class BackgroundTaskSupervisor<TTask> : IBackgroundTaskSuperviso
         if (result.IsNeedRetry)
         {
             _t("Applying retry policy to task.");
-            return ApplyRetryPolicyAsync(container, result.Delay);
+            return ApplyRetryPolicy(container, result.Delay);
         }
 
         if (result.IsFail)
         {
             _t("Applying fail policy to task.");
-            return ApplyFailPolicyAsync(container);
+            return ApplyFailPolicy(container);
         }
 
         return BackgroundTaskResultContainer.Success;
@@ -118,12 +118,12 @@ internal sealed class BackgroundTaskSupervisor<TTask> : IBackgroundTaskSuperviso
     /// <summary>
     /// Any retry policy other than MoveToEnd turns a retry request into a plain Fail.
     /// </summary>
-    private BackgroundTaskResultContainer ApplyRetryPolicyAsync(
+    private BackgroundTaskResultContainer ApplyRetryPolicy(
         BackgroundTaskContainer<TTask> container,
         TimeSpan? delay)
         => _settings.RetryPolicy switch
         {
-            BackgroundTaskRetryPolicy.MoveToEnd => CheckAttemptsAndRetryAsync(container, delay),
+            BackgroundTaskRetryPolicy.MoveToEnd => CheckAttemptsAndRetry(container, delay),
             _ => BackgroundTaskResultContainer.Fail
         };
 
@@ -131,11 +131,11 @@ internal sealed class BackgroundTaskSupervisor<TTask> : IBackgroundTaskSuperviso
     /// Under MoveToEnd a failure is retried with no delay until attempts run out; any other policy
     /// fails at once.
     /// </summary>
-    private BackgroundTaskResultContainer ApplyFailPolicyAsync(
+    private BackgroundTaskResultContainer ApplyFailPolicy(
         BackgroundTaskContainer<TTask> container)
         => this._settings.FailPolicy switch
         {
-            BackgroundTaskFailPolicy.MoveToEnd => CheckAttemptsAndRetryAsync(container),
+            BackgroundTaskFailPolicy.MoveToEnd => CheckAttemptsAndRetry(container),
             _ => BackgroundTaskResultContainer.Fail
         };
 
@@ -143,7 +143,7 @@ internal sealed class BackgroundTaskSupervisor<TTask> : IBackgroundTaskSuperviso
     /// Once the container reports no attempts left, the task fails instead of being requeued;
     /// otherwise NeedRetry carries the requested delay, or null.
     /// </summary>
-    private BackgroundTaskResultContainer CheckAttemptsAndRetryAsync(
+    private BackgroundTaskResultContainer CheckAttemptsAndRetry(
         BackgroundTaskContainer<TTask> container,
         TimeSpan? delay = null)
         => container.NoAttempts switch

@@ -56,7 +56,7 @@ internal sealed class BackgroundTaskSupervisor<TTask> : IBackgroundTaskSuperviso
         _repository.Push(container.Task, container.Data);
 
         var result = await _executor.ExecuteAsync(container.Task);
-        return ResolveResultAsync(container, result);
+        return ResolveResult(container, result);
     }
 
     private Task<IDistributedLock> IssueTaskLockAsync(TTask task)
@@ -65,43 +65,40 @@ internal sealed class BackgroundTaskSupervisor<TTask> : IBackgroundTaskSuperviso
         return _locker.IssueLockAsync(task, _settings.LockLifetime);
     }
 
-    /// <summary>
-    /// Despite the Async suffix, this and the policy methods below are synchronous.
-    /// </summary>
-    private BackgroundTaskProcessingResult ResolveResultAsync(BackgroundTaskContainer<TTask> container,
+    private BackgroundTaskProcessingResult ResolveResult(BackgroundTaskContainer<TTask> container,
         BackgroundTaskProcessingResult result)
     {
         if (result.IsNeedRetry)
         {
-            return ApplyRetryPolicyAsync(container);
+            return ApplyRetryPolicy(container);
         }
 
         if (result.IsFail)
         {
-            return ApplyFailPolicyAsync(container);
+            return ApplyFailPolicy(container);
         }
 
         return BackgroundTaskProcessingResult.Success;
     }
 
-    private BackgroundTaskProcessingResult ApplyRetryPolicyAsync(BackgroundTaskContainer<TTask> container)
+    private BackgroundTaskProcessingResult ApplyRetryPolicy(BackgroundTaskContainer<TTask> container)
     {
         switch (_settings.RetryPolicy)
         {
             // Only MoveToEnd retries; any other retry policy turns a retry request into a failure.
             case BackgroundTaskRetryPolicy.MoveToEnd:
-                return CheckAttemptsAndRetryAsync(container);
+                return CheckAttemptsAndRetry(container);
         }
 
         return BackgroundTaskProcessingResult.Fail;
     }
 
-    private BackgroundTaskProcessingResult ApplyFailPolicyAsync(BackgroundTaskContainer<TTask> container)
+    private BackgroundTaskProcessingResult ApplyFailPolicy(BackgroundTaskContainer<TTask> container)
     {
         switch (_settings.FailPolicy)
         {
             case BackgroundTaskFailPolicy.MoveToEnd:
-                return CheckAttemptsAndRetryAsync(container);
+                return CheckAttemptsAndRetry(container);
 
             case BackgroundTaskFailPolicy.MoveToDlq:
                 return BackgroundTaskProcessingResult.Fail;
@@ -110,7 +107,7 @@ internal sealed class BackgroundTaskSupervisor<TTask> : IBackgroundTaskSuperviso
         return BackgroundTaskProcessingResult.Fail;
     }
 
-    private static BackgroundTaskProcessingResult CheckAttemptsAndRetryAsync(BackgroundTaskContainer<TTask> container)
+    private static BackgroundTaskProcessingResult CheckAttemptsAndRetry(BackgroundTaskContainer<TTask> container)
     {
         // Once attempts are exhausted, a retry becomes a failure and then follows the fail
         // handling in the service.
